@@ -1,0 +1,7 @@
+namespace CP.MainFrame.Module.Public.Model
+{
+    public enum AppShutdownReason
+    {
+        MainWindowClose
+    }
+}
