@@ -76,9 +76,12 @@ namespace DraviTec
 
                 EnableEncoding();
             }
-            catch
+            catch (Exception ex)
             {
-
+                // A failed start is logged and ends the app, which would otherwise keep running
+                // with no window or tray icon to reach it.
+                Logging.Impl.Exception(ex.ToString());
+                Shutdown();
             }
 
         }
@@ -90,17 +93,17 @@ namespace DraviTec
         {
             try
             {
-                if (e.Exception?.InnerException != null)
+                if (e.Exception != null)
                 {
-                    Logging.Impl.Exception(e.Exception.InnerException.ToString());
+                    Logging.Impl.Exception((e.Exception.InnerException ?? e.Exception).ToString());
                 }
             }
             catch
             {
 
             }
-            // Every UI-thread exception is marked handled so the app keeps running. Only
-            // exceptions that wrap an inner exception get logged.
+            // Every UI-thread exception is marked handled so the app keeps running. The inner
+            // exception is logged where there is one, else the exception itself.
             e.Handled = true;
         }
 
@@ -145,8 +148,6 @@ namespace DraviTec
         private void OnExit(object sender, ExitEventArgs e)
         {
             ShutdownApp(AppShutdownReason.MainWindowClose);
-
-            DumpClient.UnInit();
         }
 
         private void ShutdownApp(AppShutdownReason reason)
@@ -166,6 +167,8 @@ namespace DraviTec
             finally
             {
                 Logging.Impl.Info($"App Shutdown by Reason => {reason}");
+                // Environment.Exit below ends the process, so the dump client is released here.
+                DumpClient.UnInit();
                 // This sits in finally, so the process ends with code 0 even if disposing the
                 // icon, posting the notice or stopping the server throws.
                 System.Environment.Exit(0);
