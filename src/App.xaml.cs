@@ -134,9 +134,7 @@ namespace DraviTec
                     return;
                 }
 
-                string s = " UnhandledExceptionEventArgs";
-                s += str;
-                Logging.Impl.Error(s);
+                Logging.Impl.Error(" UnhandledExceptionEventArgs" + str);
             }
             catch
             {
