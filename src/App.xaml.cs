@@ -112,7 +112,7 @@ namespace DraviTec
         {
             try
             {
-                string str = "";
+                string stackTraceText = "";
                 try
                 {
                     // 打印异常调用栈
@@ -122,19 +122,19 @@ namespace DraviTec
                         // by reflection. If there is no trace, nothing is logged.
                         var stackTrace = e.ExceptionObject.GetType().GetProperty("StackTrace")
                             ?.GetValue(e.ExceptionObject);
-                        str += stackTrace != null ? stackTrace.ToString() : null;
+                        stackTraceText += stackTrace != null ? stackTrace.ToString() : null;
                     }
                 }
                 catch
                 {
 
                 }
-                if (string.IsNullOrEmpty(str))
+                if (string.IsNullOrEmpty(stackTraceText))
                 {
                     return;
                 }
 
-                Logging.Impl.Error(" UnhandledExceptionEventArgs" + str);
+                Logging.Impl.Error(" UnhandledExceptionEventArgs" + stackTraceText);
             }
             catch
             {
